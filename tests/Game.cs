@@ -1,7 +1,10 @@
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using CrewUpgrades;
 using HarmonyLib;
 using UnityEngine;
@@ -78,6 +81,21 @@ static class Game
     public static void Buy(UpgradeKind kind)
     {
         Assert.Contains("Purchased. Applied to the whole crew.", Type("upgrades", ((int)kind + 1).ToString(), ""));
+    }
+
+    /// <summary>Runs the example as a player would, with these lines as its input, while this host keeps running frames.</summary>
+    public static string RunExample(string directory, string input, params string[] arguments)
+    {
+        Directory.CreateDirectory(directory);
+        ProcessStartInfo start = new ProcessStartInfo("dotnet") { WorkingDirectory = directory, RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.ArgumentList.Add(typeof(ExampleHost).Assembly.Location);
+        foreach (string argument in arguments) start.ArgumentList.Add(argument);
+        using Process example = Process.Start(start);
+        Task<string> output = example.StandardOutput.ReadToEndAsync();
+        example.StandardInput.Write(input);
+        example.StandardInput.Close();
+        for (int i = 0; i < 3000 && !example.HasExited; i++) { Frames(1, 0.02f); Thread.Sleep(10); }
+        return output.Result;
     }
 
     static ushort FreePort()
