@@ -40,6 +40,7 @@ static class Game
 
     public static Terminal Terminal => ExampleHost.Terminal;
     public static StartOfRound Round => ExampleHost.Round;
+    public static Unity.Netcode.NetworkManager Network => ExampleHost.Network;
     public static GameNetcodeStuff.PlayerControllerB Player => ExampleHost.Round.allPlayerScripts[0];
 
     public static bool GloveHooked =>
