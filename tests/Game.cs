@@ -34,7 +34,7 @@ static class Game
         ExampleHost.Terminal.BeginUsingTerminal();
     }
 
-    public const string Config = "[Local UI]\nChinese = false\n[03 - Strength]\nMelee Damage Bonus = 0,1,2,3,4,5\n" +
+    public const string Config = "[Local UI]\nChinese = false\n[01 - Stamina]\nSprint Stop Fraction = 0.3\n[03 - Strength]\nMelee Damage Bonus = 0,1,2,3,4,5\n" +
         "[05 - Interaction Allowlist]\nCruiser Hood Opening = false\n" +
         "[07 - Company Relations]\nActivation Chance = 1\nExplorations Before Draw = 2\n";
 
