@@ -138,7 +138,7 @@ public class PlayerUpgradeTests
         finally { UpgradeRuntime.AcceptState(own, UpgradeRuntime.State); }
     }
 
-    static readonly System.Collections.Generic.IEqualityComparer<System.Runtime.CompilerServices.ITuple> Close = new Within();
+    internal static readonly System.Collections.Generic.IEqualityComparer<System.Runtime.CompilerServices.ITuple> Close = new Within();
 
     sealed class Within : System.Collections.Generic.IEqualityComparer<System.Runtime.CompilerServices.ITuple>
     {
