@@ -201,10 +201,12 @@ public sealed class Terminal : NetworkBehaviour
 
     void Awake() { placeableObject = gameObject.AddComponent<InteractTrigger>(); }
 
-    /// <summary>The host takes the credits from the save, or the starting amount.</summary>
+    /// <summary>The host takes the credits from the save, or the starting amount, and sends them to each player who joins.</summary>
     void Start()
     {
-        if (IsServer) groupCredits = ES3.Load("GroupCredits", GameNetworkManager.Instance.currentSaveFileName, StartOfRound.StartingCredits);
+        if (!IsServer) return;
+        groupCredits = ES3.Load("GroupCredits", GameNetworkManager.Instance.currentSaveFileName, StartOfRound.StartingCredits);
+        NetworkManager.Singleton.OnClientConnectedCallback += id => SyncGroupCreditsClientRpc(groupCredits, 0);
     }
 
     public void BeginUsingTerminal()

@@ -16,6 +16,7 @@ public class MultiplayerTests
             "[Local UI]\nChinese = false\n[01 - Stamina]\nPurchase Prices = 1,1,1,1,1\n");
         string client = Game.RunExample(folder, "upgrades\n2\n\n", "--client", "--port", Game.Port.ToString());
         Assert.Contains("1. Stamina   0/5   $500", client);
+        Assert.Contains("Group credits: $1000", client);
         Assert.Contains("Purchased. Applied to the whole crew.", client);
         Assert.Contains("2. Action training   1/5   $400", client);
         Assert.Contains("Group credits: $800", client);

@@ -20,6 +20,9 @@ public class TerminalTests
         Assert.Contains("Enter a number to inspect an upgrade", Game.Type("2", "back"));
         Assert.Contains("There was no action supplied with the word \"moons\"", Game.Type("moons"));
         Assert.Contains("There was no action supplied with the word \"1\"", Game.Type("1"));
+        UpgradeTerminal.Chinese = true;
+        try { Assert.Contains("1. 体能强化   1/5   $1000", Game.Type("upgrade")); }
+        finally { UpgradeTerminal.Chinese = false; }
         Game.Type("cu", "exit");
         Assert.False(Game.Terminal.terminalInUse);
     }
