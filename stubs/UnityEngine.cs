@@ -47,8 +47,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object value) => value != null;
-
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
 
         public override int GetHashCode() => base.GetHashCode();
@@ -234,7 +232,6 @@ namespace UnityEngine
             float length = vector.magnitude;
             return length > maxLength ? vector * (maxLength / length) : vector;
         }
-        public override string ToString() => $"({x:0.##}, {y:0.##}, {z:0.##})";
     }
 
     public struct RaycastHit
@@ -245,7 +242,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Max(float a, float b) => a > b ? a : b;
-        public static float Min(float a, float b) => a < b ? a : b;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
