@@ -95,7 +95,7 @@ static class Game
         Task<string> output = example.StandardOutput.ReadToEndAsync();
         example.StandardInput.Write(input);
         example.StandardInput.Close();
-        for (int i = 0; i < 3000 && !example.HasExited; i++) { Frames(1, 0.02f); Thread.Sleep(10); }
+        for (int i = 0; i < 6000 && !example.HasExited; i++) { Frames(1, 0.005f); Thread.Sleep(10); }
         return output.Result;
     }
 

@@ -14,12 +14,13 @@ public class MultiplayerTests
         Directory.CreateDirectory(Path.Combine(folder, "client", "BepInEx", "config"));
         File.WriteAllText(Path.Combine(folder, "client", "BepInEx", "config", "CrewUpgrades.cfg"),
             "[Local UI]\nChinese = false\n[01 - Stamina]\nPurchase Prices = 1,1,1,1,1\n");
-        string client = Game.RunExample(folder, "upgrades\n2\n\n", "--client", "--port", Game.Port.ToString());
+        string client = Game.RunExample(folder, "upgrades\n2\n\n2\n\n", "--client", "--port", Game.Port.ToString());
         Assert.Contains("1. Stamina   0/5   $500", client);
         Assert.Contains("Group credits: $1000", client);
         Assert.Contains("Purchased. Applied to the whole crew.", client);
         Assert.Contains("2. Action training   1/5   $400", client);
         Assert.Contains("Group credits: $800", client);
+        Assert.Contains("Please wait before the next purchase.", client);
         Assert.Equal((800, 1), (Game.Terminal.groupCredits, UpgradeRuntime.Level(UpgradeKind.ActionTraining)));
         Game.Frames(5);
         Assert.False(Game.Round.allPlayerScripts[1].isPlayerControlled);
