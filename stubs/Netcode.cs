@@ -122,7 +122,7 @@ namespace Unity.Netcode
     public sealed class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0;
-        const string Rpc = "__rpc";
+        internal const string Rpc = "__rpc";
         public static NetworkManager Singleton { get; private set; }
         public ushort Port = 7777;
         public bool IsListening { get; private set; }
@@ -304,14 +304,14 @@ namespace Unity.Netcode
             NetworkManager manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsServer) return;
             foreach (ulong client in manager.ConnectedClientsIds)
-                if (client != manager.LocalClientId) manager.Send(client, "__rpc", Encode(method, args));
+                if (client != manager.LocalClientId) manager.Send(client, NetworkManager.Rpc, Encode(method, args));
         }
 
         protected bool ServerRpc(string method, params int[] args)
         {
             NetworkManager manager = NetworkManager.Singleton;
             if (manager == null || !manager.IsListening || manager.IsServer) return true;
-            manager.Send(NetworkManager.ServerClientId, "__rpc", Encode(method, args));
+            manager.Send(NetworkManager.ServerClientId, NetworkManager.Rpc, Encode(method, args));
             return false;
         }
 
