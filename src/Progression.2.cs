@@ -241,10 +241,10 @@ public static class UpgradeRuntime
     }
 
     /// <summary>
-    /// Keeps the top 53 random bits and scales them into [0, 1); for example, all bits set gives 1
-    /// - 2^-53.
+    /// Keeps the top 53 random bits of the GUID's last eight bytes (the version nibble lies in the
+    /// first eight) and scales them into [0, 1); for example, all bits set gives 1 - 2^-53.
     /// </summary>
-    static double NextDraw() => (BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 0) >> 11) * (1d / (1UL << 53));
+    static double NextDraw() => (BitConverter.ToUInt64(Guid.NewGuid().ToByteArray(), 8) >> 11) * (1d / (1UL << 53));
 
     internal static void NewQuota()
     {

@@ -50,5 +50,12 @@ public class TripTests
         Assert.True(team.CompleteExploration("f", 0.1, settings));
         team.ResetAll();
         Assert.Equal((0, false, -1), (team.Level(UpgradeKind.CompanyRelations), team.CompanyActive, team.QuotaMarker));
+
+        // The host's draw spreads over [0, 1): about a tenth of the draws win a 0.1 chance.
+        System.Func<double> draw = HarmonyLib.AccessTools.MethodDelegate<System.Func<double>>(
+            HarmonyLib.AccessTools.Method(typeof(UpgradeRuntime), "NextDraw"));
+        int below = 0;
+        for (int i = 0; i < 2000; i++) if (draw() < 0.1) below++;
+        Assert.InRange(below, 100, 300);
     }
 }
