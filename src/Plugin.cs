@@ -14,7 +14,7 @@ using UnityEngine.UI;
 
 namespace CrewUpgrades;
 
-[BepInPlugin("Evrovia.CrewUpgrades", "Crew Upgrades", "0.1.0")]
+[BepInPlugin(Guid, "Crew Upgrades", Version)]
 public sealed class CrewPlugin : BaseUnityPlugin
 {
     public const string Guid = "Evrovia.CrewUpgrades";
@@ -209,11 +209,9 @@ internal static class EquipmentUpgrades
     }
     internal static bool Float(CodeInstruction code, float value)
     {
-        float actual;
         // Ldc_R4 operands are compared within a small tolerance, so a literal that differs only in
         // the last float bits still matches.
-        object operand = code.operand;
-        return code.opcode == OpCodes.Ldc_R4 && operand is float && Math.Abs((actual = (float)operand) - value) < .000001f;
+        return code.opcode == OpCodes.Ldc_R4 && code.operand is float actual && Math.Abs(actual - value) < .000001f;
     }
     internal static bool Method(CodeInstruction code, Type type, string name)
     {
