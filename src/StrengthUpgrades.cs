@@ -134,8 +134,7 @@ namespace CrewUpgrades
             __state = null;
             if (__instance == null) { return; }
             int level = UpgradeRuntime.Ready ? UpgradeRuntime.Level(UpgradeKind.Strength) : 0;
-            UpgradeSettings settings = UpgradeRuntime.Settings;
-            __state = new AttackScope(current, __instance, settings, level);
+            __state = new AttackScope(current, __instance, UpgradeRuntime.Settings, level);
             current = __state;
         }
 
