@@ -257,60 +257,60 @@ namespace CrewUpgrades
         }
 
         /// <summary>
-        /// a and z index the per-level arrays; each array needs an entry for every level from 0 to
-        /// MaxLevel.
+        /// current and next index the per-level arrays; each array needs an entry for every level
+        /// from 0 to MaxLevel.
         /// </summary>
-        static void Effects(StringBuilder b,UpgradeKind kind,int a,int z,
+        static void Effects(StringBuilder b,UpgradeKind kind,int current,int next,
                             UpgradeSettings s)
         {
             switch(kind)
             {
                 case UpgradeKind.Stamina:
-                    Row(b,"体力上限","Capacity",N(s.StaminaCapacity[a]),N(s.StaminaCapacity[z]));
-                    Row(b,"奔跑速度","Sprint speed",P(s.SprintSpeed[a]),P(s.SprintSpeed[z]));
-                    Row(b,"跳跃消耗整条体力","Jump / full bar",P(s.JumpFraction[a]),P(s.JumpFraction[z]));
-                    Row(b,"站立回满 / 秒","Standing recovery / s",N(s.StandingRecoverySeconds[a]),N(s.StandingRecoverySeconds[z]));
-                    Row(b,"步行回满 / 秒","Walking recovery / s",N(s.WalkingRecoverySeconds[a]),N(s.WalkingRecoverySeconds[z]));
+                    Row(b,"体力上限","Capacity",N(s.StaminaCapacity[current]),N(s.StaminaCapacity[next]));
+                    Row(b,"奔跑速度","Sprint speed",P(s.SprintSpeed[current]),P(s.SprintSpeed[next]));
+                    Row(b,"跳跃消耗整条体力","Jump / full bar",P(s.JumpFraction[current]),P(s.JumpFraction[next]));
+                    Row(b,"站立回满 / 秒","Standing recovery / s",N(s.StandingRecoverySeconds[current]),N(s.StandingRecoverySeconds[next]));
+                    Row(b,"步行回满 / 秒","Walking recovery / s",N(s.WalkingRecoverySeconds[current]),N(s.WalkingRecoverySeconds[next]));
                     break;
                 case UpgradeKind.ActionTraining:
-                    Row(b,"脚步传播距离","Footstep range",P(s.FootstepRange[a]),P(s.FootstepRange[z]));
-                    Row(b,"蹲行速度 / 原版","Crouch speed / vanilla",P(s.CrouchMultiplier[a]),P(s.CrouchMultiplier[z]));
-                    Row(b,"爬梯速度 / 原版","Ladder speed / vanilla",P(s.LadderMultiplier[a]),P(s.LadderMultiplier[z]));
-                    Row(b,"剩余上坡减速","Remaining uphill penalty",P(s.UphillPenalty[a]),P(s.UphillPenalty[z]));
+                    Row(b,"脚步传播距离","Footstep range",P(s.FootstepRange[current]),P(s.FootstepRange[next]));
+                    Row(b,"蹲行速度 / 原版","Crouch speed / vanilla",P(s.CrouchMultiplier[current]),P(s.CrouchMultiplier[next]));
+                    Row(b,"爬梯速度 / 原版","Ladder speed / vanilla",P(s.LadderMultiplier[current]),P(s.LadderMultiplier[next]));
+                    Row(b,"剩余上坡减速","Remaining uphill penalty",P(s.UphillPenalty[current]),P(s.UphillPenalty[next]));
                     break;
                 case UpgradeKind.Strength:
-                    Row(b,"近战暴击率","Melee critical chance",P(s.CritChance[a]),P(s.CritChance[z]));
-                    Row(b,"暴击伤害倍率","Critical multiplier",N(s.CritMultiplier[a]),N(s.CritMultiplier[z]));
+                    Row(b,"近战暴击率","Melee critical chance",P(s.CritChance[current]),P(s.CritChance[next]));
+                    Row(b,"暴击伤害倍率","Critical multiplier",N(s.CritMultiplier[current]),N(s.CritMultiplier[next]));
                     Row(b,"基础伤害加成","Flat damage bonus",
-                        s.MeleeBonus[a].ToString(),s.MeleeBonus[z].ToString());
+                        s.MeleeBonus[current].ToString(),s.MeleeBonus[next].ToString());
                     b.AppendLine(T("拳击、枪械和对玩家伤害不享受加成。",
                                   "Excludes fists, guns and damage to players."));
                     break;
                 case UpgradeKind.CarryWeight:
                     Row(b,"移动与冲刺计算的物重","Weight used for move / sprint",
-                        P(s.WeightFraction[a]),P(s.WeightFraction[z]));
+                        P(s.WeightFraction[current]),P(s.WeightFraction[next]));
                     b.AppendLine(T("不改变物品实际重量与重量显示。",
                                   "Actual item weight and HUD remain unchanged."));
                     break;
                 case UpgradeKind.Interaction:
                     Row(b,"指定长按操作所需时间","Allowed hold duration",
-                        P(s.HoldDuration[a]),P(s.HoldDuration[z]));
+                        P(s.HoldDuration[current]),P(s.HoldDuration[next]));
                     Row(b,"交互额外距离","Extra interaction reach",
-                        N(s.ReachBonus[a]),N(s.ReachBonus[z]));
+                        N(s.ReachBonus[current]),N(s.ReachBonus[next]));
                     b.AppendLine(T("仅原版指定操作；不影响保险箱、装弹等。",
                                   "Approved vanilla operations only; excludes safe QTE / reloads."));
                     break;
                 case UpgradeKind.Equipment:
                     Row(b,"电池续航 / 原版","Battery lifetime / vanilla",
-                        P(s.BatteryLifetime[a]),P(s.BatteryLifetime[z]));
+                        P(s.BatteryLifetime[current]),P(s.BatteryLifetime[next]));
                     Row(b,"Jetpack 加速度","Jetpack acceleration",
-                        P(s.JetAcceleration[a]),P(s.JetAcceleration[z]));
+                        P(s.JetAcceleration[current]),P(s.JetAcceleration[next]));
                     Row(b,"Jetpack 推进上限","Jetpack force cap",
-                        P(s.JetCap[a]),P(s.JetCap[z]));
+                        P(s.JetCap[current]),P(s.JetCap[next]));
                     Row(b,"普通传送等待 / 秒","Teleporter wait / s",
-                        N(s.NormalTeleportWait[a]),N(s.NormalTeleportWait[z]));
+                        N(s.NormalTeleportWait[current]),N(s.NormalTeleportWait[next]));
                     Row(b,"逆向传送等待 / 秒","Inverse wait / s",
-                        N(s.InverseTeleportWait[a]),N(s.InverseTeleportWait[z]));
+                        N(s.InverseTeleportWait[current]),N(s.InverseTeleportWait[next]));
                     b.AppendLine(T("不改变传送冷却时间。",
                                   "Teleporter cooldowns are unchanged."));
                     break;
@@ -339,7 +339,9 @@ namespace CrewUpgrades
         /// them; returning false skips the original.
         /// </summary>
         [HarmonyPrefix,HarmonyPriority(Priority.First),HarmonyPatch(typeof(Terminal),"OnSubmit")]
-        static bool Submit(Terminal __instance){return UpgradeTerminal.Submit(__instance);}        [HarmonyPostfix,HarmonyPatch(typeof(Terminal),"QuitTerminal")]
+        static bool Submit(Terminal __instance){return UpgradeTerminal.Submit(__instance);}
+
+        [HarmonyPostfix,HarmonyPatch(typeof(Terminal),"QuitTerminal")]
         static void Quit(){UpgradeTerminal.Close();}
 
         /// <summary>
